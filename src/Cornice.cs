@@ -172,7 +172,7 @@ internal static class Cornice
         bordofnz(piede, true);
 
         // TESTATA
-        Panel testata = new Panel { Dock = DockStyle.Top, Height = gloaltezzatestata, BackColor = Tema.glotitlebar, Tag = "fisso" };
+        Panel testata = new Panel { Dock = DockStyle.Top, Width = form.ClientSize.Width, Height = gloaltezzatestata, BackColor = Tema.glotitlebar, Tag = "fisso" };
 
         Label titolo = new Label
         {

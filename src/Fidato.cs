@@ -30,8 +30,8 @@ internal static class Fidato
         {
             Marshal.Copy(ingresso, 0, bloccoIn.pbData, ingresso.Length);
             bool ok = proteggi
-                ? CryptProtectData(ref bloccoIn, "NorleLin", nint.Zero, nint.Zero, nint.Zero, 0, out BloccoDati bloccoOut)
-                : CryptUnprotectData(ref bloccoIn, nint.Zero, nint.Zero, nint.Zero, nint.Zero, 0, out bloccoOut);
+                ? CryptProtectData(ref bloccoIn, "NorleLin", IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 0, out BloccoDati bloccoOut)
+                : CryptUnprotectData(ref bloccoIn, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 0, out bloccoOut);
             if (!ok) return null;
             byte[] uscita = new byte[bloccoOut.cbData];
             Marshal.Copy(bloccoOut.pbData, uscita, 0, bloccoOut.cbData);

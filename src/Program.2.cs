@@ -626,7 +626,7 @@ internal class AscoltatoreAppunti : NativeWindow, IDisposable
     public AscoltatoreAppunti()
     {
         // An empty CreateParams gives a hidden window that only receives messages.
-        CreateHandle(new CreateParams());
+        CreateHandle(new CreateParams { Caption = "" });
         AddClipboardFormatListener(Handle);
     }
 
@@ -658,7 +658,9 @@ internal class AscoltatoreAppunti : NativeWindow, IDisposable
     {
         UnregisterHotKey(Handle, gloidtasto);
         RemoveClipboardFormatListener(Handle);
-        DestroyHandle();
+        // Mono's X11 driver takes every handle it destroys for a control's and throws
+        // InvalidCastException for this bare NativeWindow: there the window ends with the process.
+        try { DestroyHandle(); } catch (InvalidCastException) { }
     }
 
     [DllImport("user32.dll", SetLastError = true)]
