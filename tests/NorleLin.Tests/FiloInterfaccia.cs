@@ -95,10 +95,11 @@ internal sealed class FiloInterfaccia : IDisposable
 
     public void Dispose()
     {
-        if (!Finito)
+        // Una finestra modale ancora aperta si prende il messaggio di uscita: si riprova.
+        for (int tentativo = 0; tentativo < 20 && !Finito; tentativo++)
         {
             try { esegui(() => Contesto.ExitThread()); } catch (Exception) { }
-            glofinito.Wait(10000);
+            glofinito.Wait(500);
         }
     }
 }
