@@ -60,12 +60,8 @@ static void *ciclo(void *arg)
     osservatore *o = arg;
     int base_eventi = 0, base_errori = 0;
     Window radice = DefaultRootWindow(o->dpy);
-    if (o->id < 0) {
+    if (o->id < 0)
         XFixesQueryExtension(o->dpy, &base_eventi, &base_errori);
-        XFixesSelectSelectionInput(o->dpy, radice, XInternAtom(o->dpy, "CLIPBOARD", False),
-                                   XFixesSetSelectionOwnerNotifyMask);
-    }
-    XFlush(o->dpy);
     struct pollfd pf = { ConnectionNumber(o->dpy), POLLIN, 0 };
     while (!o->fermo) {
         if (XPending(o->dpy) == 0) {
@@ -99,38 +95,43 @@ static int avvia(Window hwnd, int id, unsigned int modificatori, KeySym simbolo)
     o->hwnd = hwnd;
     o->id = id;
     o->modificatori = modificatori;
+    /* Subscribed or grabbed before returning, so nothing that follows the call is missed. */
     if (id >= 0) {
         o->tasto = XKeysymToKeycode(o->dpy, simbolo);
         XGrabKey(o->dpy, o->tasto, modificatori, DefaultRootWindow(o->dpy), False,
                  GrabModeAsync, GrabModeAsync);
-        XSync(o->dpy, False);
+    } else {
+        XFixesSelectSelectionInput(o->dpy, DefaultRootWindow(o->dpy),
+                                   XInternAtom(o->dpy, "CLIPBOARD", False),
+                                   XFixesSetSelectionOwnerNotifyMask);
     }
+    XSync(o->dpy, False);
     pthread_mutex_lock(&glo_blocco);
     o->prossimo = glo_elenco;
     glo_elenco = o;
     pthread_mutex_unlock(&glo_blocco);
-    if (pthread_create(&o->filo, NULL, ciclo, o) != 0)
-        return 0;
-    pthread_detach(o->filo);
-    return 1;
+    return pthread_create(&o->filo, NULL, ciclo, o) == 0;
 }
 
+/* Returns once the thread has ungrabbed and closed its connection (the thread frees it). */
 static int ferma(Window hwnd, int id)
 {
-    int trovato = 0;
+    osservatore *trovato = NULL;
     pthread_mutex_lock(&glo_blocco);
-    for (osservatore **p = &glo_elenco; *p != NULL;) {
-        osservatore *o = *p;
-        if (o->hwnd == hwnd && o->id == id) {
-            *p = o->prossimo;
-            o->fermo = 1; /* the thread frees it */
-            trovato = 1;
-        } else {
-            p = &o->prossimo;
+    for (osservatore **p = &glo_elenco; *p != NULL; p = &(*p)->prossimo) {
+        if ((*p)->hwnd == hwnd && (*p)->id == id) {
+            trovato = *p;
+            *p = trovato->prossimo;
+            break;
         }
     }
     pthread_mutex_unlock(&glo_blocco);
-    return trovato;
+    if (trovato == NULL)
+        return 0;
+    pthread_t filo = trovato->filo;
+    trovato->fermo = 1;
+    pthread_join(filo, NULL);
+    return 1;
 }
 
 static KeySym simbolo_di(unsigned int vk)

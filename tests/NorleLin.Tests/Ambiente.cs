@@ -10,7 +10,7 @@ namespace NorleLin.Tests;
 internal sealed class Ambiente : IDisposable
 {
     public const string glopassword = "password-di-prova";
-    public readonly ServerApi Server;
+    public ServerApi Server;
     public readonly string Indirizzo;
     public readonly byte[] ChiaveDati;
     public readonly string Utente = "mario";
@@ -78,6 +78,47 @@ internal sealed class Ambiente : IDisposable
         compilaeaccedifnz(ui, form, Indirizzo, Utente, glopassword);
         ui.aspetta(() => esito != null, "chiusura di FormAccesso");
         Assert.Equal(DialogResult.OK, esito);
+    }
+
+    // Accesso dalla maschera, poi il contesto del programma come in Program.cs.
+    public FiloInterfaccia avviaprogrammafnz()
+    {
+        using (var accesso = new FiloInterfaccia()) accedifnz(accesso);
+        ContestoAppunti.glovalori = new List<Voce>();
+        return new FiloInterfaccia(() => new ContestoAppunti());
+    }
+
+    // Un campo privato del programma (la voce di stato del vassoio, il timer, l'icona...).
+    public static T campofnz<T>(object oggetto, string nome) =>
+        (T)oggetto.GetType().GetField(nome, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(oggetto)!;
+
+    // Una voce aggiunta al server come farebbe un altro computer dello stesso utente.
+    public VoceServer aggiungialserverfnz(string tipo, string dati, string mime = "", bool extra = false)
+    {
+        var busta = new System.Text.Json.Nodes.JsonObject { ["tipo"] = tipo, ["dati"] = dati, ["mime"] = mime };
+        var voce = new VoceServer
+        {
+            Id = Cifratura.nuovoidfnz(),
+            Creato = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            Cifrato = ServerApi.cifrafnz(ChiaveDati, System.Text.Encoding.UTF8.GetBytes(busta.ToJsonString())),
+            Extra = extra
+        };
+        lock (Server) Account.Voci.Add(voce);
+        Thread.Sleep(5); // ogni voce con il suo istante
+        return voce;
+    }
+
+    // Il server torna sulla stessa porta con gli stessi dati, come dopo un'interruzione.
+    public void riavviafnz()
+    {
+        var nuovo = new ServerApi(new Uri(Server.Indirizzo).Port);
+        lock (Server)
+        {
+            foreach (var a in Server.Account) nuovo.Account[a.Key] = a.Value;
+            foreach (var s in Server.Sessioni) nuovo.Sessioni[s.Key] = s.Value;
+        }
+        nuovo.avviafnz();
+        Server = nuovo;
     }
 
     public void Dispose()

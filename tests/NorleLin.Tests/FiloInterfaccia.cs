@@ -78,7 +78,8 @@ internal sealed class FiloInterfaccia : IDisposable
         DateTime fine = DateTime.UtcNow.AddSeconds(secondi);
         while (!esegui(condizione))
         {
-            if (DateTime.UtcNow > fine) throw new TimeoutException("Non avvenuto: " + cosa);
+            if (DateTime.UtcNow > fine)
+                throw new TimeoutException("Non avvenuto: " + cosa + " (voci: " + string.Join(", ", ContestoAppunti.glovalori.Select(v => v.Dati.Length > 20 ? v.Id : v.Dati)) + ")");
             Thread.Sleep(50);
         }
     }
@@ -96,7 +97,7 @@ internal sealed class FiloInterfaccia : IDisposable
     public void Dispose()
     {
         // Una finestra modale ancora aperta si prende il messaggio di uscita: si riprova.
-        for (int tentativo = 0; tentativo < 20 && !Finito; tentativo++)
+        for (int tentativo = 0; tentativo < 120 && !Finito; tentativo++)
         {
             try { esegui(() => Contesto.ExitThread()); } catch (Exception) { }
             glofinito.Wait(500);
