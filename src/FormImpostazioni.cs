@@ -192,6 +192,9 @@ class FormImpostazioni : Form
             // After the account is deleted the session has no server data left, so the whole
             // application exits.
             Application.Exit();
+            // Under Mono, Exit ends only the modal loop of this window; posted, a second call runs
+            // in the tray's loop once this window is gone and ends that one too.
+            SynchronizationContext.Current?.Post(_ => Application.Exit(), null);
         }
         else messaggiofnz(Rete.testoerrorefnz(r), true);
     }

@@ -43,6 +43,9 @@ internal sealed class FiloInterfaccia : IDisposable
                 if (prova.gloerrore == null)
                 {
                     try { Application.Run(prova.Contesto); } catch (Exception ecc) { prova.gloerrore = ecc; }
+                    // Un ciclo finito da Application.Exit lascia il contesto aperto: lo si chiude
+                    // qui, perche' le prove seguenti girano sullo stesso filo.
+                    try { prova.Contesto.ExitThread(); } catch (Exception) { }
                 }
                 prova.glofinito.Set();
             }
