@@ -19,5 +19,5 @@ w="$PWD/stubs/win32"
 casa=$(mktemp -d)
 trap 'ip netns del "$ns" 2>/dev/null || true; rm -rf "$casa"' EXIT
 ip netns exec "$ns" env HOME="$casa" XDG_CONFIG_HOME="$casa/.config" DOTNET_CLI_HOME="$casa" \
-    PATH="$PWD/stubs:$PATH" LD_LIBRARY_PATH="$w" LD_PRELOAD="$w/libkernel32.so" \
+    PATH="$PWD/stubs:$PATH" TAILSCALE_PARI=100.64.0.1 LD_LIBRARY_PATH="$w" LD_PRELOAD="$w/libkernel32.so" \
     xvfb-run -a -s "-screen 0 1280x900x24" dotnet test NorleLin.sln --no-build

@@ -37,6 +37,8 @@ internal sealed class FiloInterfaccia : IDisposable
             pronto.Set();
             foreach (FiloInterfaccia prova in glocoda.GetConsumingEnumerable())
             {
+                // Come nel programma, il contesto nasce con la sincronizzazione di Windows Forms.
+                SynchronizationContext.SetSynchronizationContext(glosincronia);
                 try { prova.Contesto = prova.glocrea == null ? new ApplicationContext() : prova.glocrea(); }
                 catch (Exception ecc) { prova.gloerrore = ecc; }
                 prova.glopronto.Set();
