@@ -253,7 +253,7 @@ static class DueFattori
         aprilink.Click += (s, e) => Aiuto.apriurlfnz(uri);
         var qrimg = QrPuro.immaginefnz("otpauth://totp/NorleLin:" + Uri.EscapeDataString(SessioneUtente.gloutente) + "?secret=" + segreto + "&issuer=NorleLin", 200);
         Control immagine = qrimg != null
-            ? new PictureBox { Image = qrimg, SizeMode = PictureBoxSizeMode.Zoom, Left = 12, Top = 112 }
+            ? new PictureBox { Image = qrimg, SizeMode = PictureBoxSizeMode.Zoom, Left = 12, Top = 112, Size = qrimg.Size }
             : Aiuto.etichettafnz("QR non disponibile: usa il segreto qui sopra.", 12, 112, 396);
         // MaxLength only limits how many characters can be typed. It does not check that they are
         // digits.

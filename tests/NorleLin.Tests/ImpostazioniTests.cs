@@ -128,7 +128,14 @@ public class ImpostazioniTests
         Assert.Equal(amb.Account.SegretoInAttesa, segreto);
         Assert.True(ui.esegui(() => Ambiente.controllifnz<LinkLabel>(d).Any(l => l.Text == "Apri nella app di autenticazione")));
         string png = Path.Combine(Path.GetTempPath(), "qr-" + Guid.NewGuid().ToString("N") + ".png");
-        ui.esegui(() => Ambiente.controllifnz<PictureBox>(d)[0].Image.Save(png, System.Drawing.Imaging.ImageFormat.Png));
+        // Il QR come lo mostra la finestra, alla grandezza del suo riquadro.
+        ui.esegui(() =>
+        {
+            var riquadro = Ambiente.controllifnz<PictureBox>(d)[0];
+            using var mostrato = new Bitmap(riquadro.Width, riquadro.Height);
+            riquadro.DrawToBitmap(mostrato, new Rectangle(0, 0, riquadro.Width, riquadro.Height));
+            mostrato.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+        });
         var zbar = new System.Diagnostics.ProcessStartInfo("zbarimg", "--raw -q " + png) { UseShellExecute = false, RedirectStandardOutput = true };
         using (var p = System.Diagnostics.Process.Start(zbar)!)
         {
