@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 make -s -C stubs/win32
-dotnet build NorleLin.sln -v q -nologo
+dotnet build NorleLin.sln -v q -nologo -clp:ErrorsOnly
 mono stubs/server/bin/Debug/net48/ServerApi.exe --utente demo --password demo-norlelin &
 server=$!
 trap 'kill $server' EXIT
