@@ -108,7 +108,7 @@ public class ContestoTests
 
     private static ListBox listafnz(FormElenco f) => Ambiente.controllifnz<ListBox>(f)[0];
 
-    private static void vocetrayfnz(FiloInterfaccia ui, string testo) => ui.avvia(() =>
+    internal static void vocetrayfnz(FiloInterfaccia ui, string testo) => ui.avvia(() =>
         Ambiente.campofnz<NotifyIcon>(ui.Contesto, "glonotifica").ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == testo).PerformClick());
 
     // Sceglie la riga, apre il suo menu (clic destro) e ne preme la voce.

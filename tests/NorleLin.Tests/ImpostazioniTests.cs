@@ -18,7 +18,7 @@ public class ImpostazioniTests
     private static void clicfnz(FiloInterfaccia ui, Form f, string bottone) => ui.avvia(() => Ambiente.bottonefnz(f, bottone).PerformClick());
 
     private static void aspettatestofnz(FiloInterfaccia ui, Form f, string testo) =>
-        ui.aspetta(() => Ambiente.controllifnz<Label>(f).Any(l => l.Text == testo), "messaggio " + testo + " [" + ui.esegui(() => string.Join("|", Ambiente.controllifnz<Label>(f).Select(l => l.Text))) + "] " + string.Join(",", Application.OpenForms.Cast<Form>().Select(x => x.Text)));
+        ui.aspetta(() => Ambiente.controllifnz<Label>(f).Any(l => l.Text == testo), "messaggio " + testo);
 
     // Risponde a una finestra modale come l'utente: riempie la casella (se data) e preme il bottone.
     private static void rispondifnz(FiloInterfaccia ui, string titolo, string bottone, string? testo = null)
@@ -206,8 +206,7 @@ public class ImpostazioniTests
     {
         using var amb = new Ambiente();
         using var ui = amb.avviaprogrammafnz();
-        ui.avvia(() => Ambiente.campofnz<NotifyIcon>(ui.Contesto, "glonotifica").ContextMenuStrip.Items
-            .Cast<ToolStripItem>().First(i => i.Text == "Impostazioni").PerformClick());
+        ContestoTests.vocetrayfnz(ui, "Impostazioni");
         var f = ui.aspettafinestra(glotitolo);
 
         clicfnz(ui, f, "Elimina il mio account...");
