@@ -65,7 +65,11 @@ internal static class Cornice
             using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("DorlaFen.png");
             // The caller gets null both for a missing resource and for an unreadable image, and
             // falls back to a text logo.
-            return stream == null ? null : new Bitmap(stream);
+            if (stream == null) return null;
+            // Bitmap built on a stream needs that stream open for its whole life; the copy does
+            // not, so the logo still draws after the stream is closed here.
+            using var letta = new Bitmap(stream);
+            return new Bitmap(letta);
         }
         catch (Exception) { return null; }
     }

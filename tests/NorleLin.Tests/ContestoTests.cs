@@ -150,6 +150,9 @@ public class ContestoTests
         ui.aspetta(() => elencofnz(ui)?.Visible == true, "storico aperto dal vassoio");
         var righe = ui.esegui(() => listafnz(elencofnz(ui)!).Items.Cast<Voce>().Select(v => v.Tipo == "immagine" ? v.Id : v.Dati).ToList());
         Assert.Equal(new[] { "fissato", immagine.Id, "due", "uno" }, righe);
+        // Il "?" della testata resta a 12 px dal bordo destro, anche dopo che la testata si e' allargata.
+        var aiuto = ui.esegui(() => Ambiente.bottonefnz(elencofnz(ui)!, "?"));
+        Assert.Equal(12, ui.esegui(() => aiuto.Parent!.ClientSize.Width - aiuto.Right));
         ui.aspetta(() => Ambiente.campofnz<Dictionary<string, Image>>(elencofnz(ui)!, "gloanteprime").TryGetValue(immagine.Id, out var a) && a?.Width == 20, "anteprima");
 
         AscoltatoreTests.comandofnz("xdotool", "key ctrl+alt+v");
