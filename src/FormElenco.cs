@@ -175,7 +175,7 @@ internal class FormElenco : Form
         var voce = (Voce)glolista.Items[e.Index];
         bool selezionato = (e.State & DrawItemState.Selected) != 0;
 
-        e.Graphics.FillRectangle(new SolidBrush(Tema.gloareascura), e.Bounds);		// fondo nel tema
+        using (var fondo = new SolidBrush(Tema.gloareascura)) e.Graphics.FillRectangle(fondo, e.Bounds);		// fondo nel tema
 
         var mac = new Rectangle(e.Bounds.X + 6, e.Bounds.Y + 3, e.Bounds.Width - 12, e.Bounds.Height - 6);
 
@@ -312,7 +312,7 @@ internal class FormElenco : Form
             Height = altoraggiorno
         };
 
-        glopopupingrandimento = new Form        // una cornice di colore intorno all'immagine
+        glopopupingrandimento = new FinestraIngrandimento        // una cornice di colore intorno all'immagine
         {
             FormBorderStyle = FormBorderStyle.None,
             StartPosition = FormStartPosition.Manual,
@@ -455,6 +455,22 @@ internal class FormElenco : Form
             // its own timer.
             glotimerchiusura.Stop();
             nascondiingrandimentofnz();
+        }
+    }
+
+    // L'ingrandimento, come l'elenco, non prende il focus: l'incolla resta per la finestra di destinazione.
+    private sealed class FinestraIngrandimento : Form
+    {
+        protected override bool ShowWithoutActivation => true;
+
+        protected override CreateParams CreateParams
+        {
+            get
+            {
+                var cp = base.CreateParams;
+                cp.ExStyle |= 0x8000000;                // WS_EX_NOACTIVATE
+                return cp;
+            }
         }
     }
 }

@@ -83,7 +83,7 @@ namespace NorleLin
             if (e.Index < 0 || e.Index >= gloelenco.Items.Count) return;
             string[] d = (string[])gloelenco.Items[e.Index];
             bool scelto = (e.State & DrawItemState.Selected) != 0;
-            e.Graphics.FillRectangle(new SolidBrush(Tema.gloareascura), e.Bounds);
+            using (var fondo = new SolidBrush(Tema.gloareascura)) e.Graphics.FillRectangle(fondo, e.Bounds);
             Rectangle r = new Rectangle(e.Bounds.X + 4, e.Bounds.Y + 3, e.Bounds.Width - 8, e.Bounds.Height - 6);
             using (var sfondo = new SolidBrush(scelto ? Tema.glosepatore : Tema.glosfondoinput))
             using (var bordo = new Pen(scelto ? Tema.gloaccento : Tema.globordoinput))
