@@ -97,8 +97,9 @@ namespace NorleLin
             b.FlatStyle = FlatStyle.Flat;
             b.FlatAppearance.BorderColor = globordoinput;
             b.FlatAppearance.BorderSize = 1;
-            b.BackColor = colore;
-            b.ForeColor = glotestobottone;
+            // A button already disabled starts in the separator colour, as the handler below gives it.
+            b.BackColor = b.Enabled ? colore : glosepatore;
+            b.ForeColor = b.Enabled ? glotestobottone : glonota;
             b.Cursor = Cursors.Hand;
             // The handler captures this colour, so calling the method again on the same button
             // adds a second handler alongside the first.
