@@ -26,6 +26,8 @@ internal class Diretto
     private TcpListener? glolistener;
     private List<string> glopari = new();
     private DateTime gloultimaricerca = DateTime.MinValue;
+    // Un invio attende la ricerca dei pari ancora in corso, invece di leggere l'elenco di prima.
+    private readonly SemaphoreSlim glosemaforopari = new(1, 1);
     private const int gloporta = 47821;
     private const int gloattesapariscondi = 60;
     /// <summary>
@@ -153,7 +155,7 @@ internal class Diretto
     private async Task aggiornapari()
     {
         // At most one tailscale status call runs per 60 seconds. Sends inside that window reuse
-        // the previous peer list.
+        // the last peer list, once a call still running has filled it.
         if ((DateTime.UtcNow - gloultimaricerca).TotalSeconds < gloattesapariscondi)
         {
             return;
@@ -210,7 +212,8 @@ internal class Diretto
     {
         _ = Task.Run(async () =>
         {
-            await aggiornapari();
+            await glosemaforopari.WaitAsync();
+            try { await aggiornapari(); } finally { glosemaforopari.Release(); }
             // Uses the same one-line JSON format that riceviafnz reads, ending in "\n" because the
             // receiver reads one line.
             string riga = new JsonObject { ["id"] = id, ["cifrato"] = cifrato, ["creato"] = creato }.ToJsonString() + "\n";
