@@ -444,6 +444,9 @@ internal class ContestoAppunti : ApplicationContext
                 await inviafnz(voce);
             }
 
+            // Only entries already accepted before the index is asked can be missing from it
+            // because another computer removed them; one sent while the call runs is not in it.
+            var giainviati = glovalori.Where(x => x.Inviato).ToList();
             var indice = await Rete.chiamafnz("indice");
             if (!Rete.okfnz(indice))
             {
@@ -511,7 +514,7 @@ internal class ContestoAppunti : ApplicationContext
             }
 
             // toglie gli appunti che il server non ha piu' (tolti da un altro computer)
-            var tolti = glovalori.Where(v => v.Inviato && !idserver.Contains(v.Id)).ToList();
+            var tolti = glovalori.Where(v => v.Inviato && giainviati.Contains(v) && !idserver.Contains(v.Id)).ToList();
             if (tolti.Count > 0)
             {
                 glovalori = glovalori.Except(tolti).ToList();
